@@ -86,8 +86,8 @@ namespace TLClientPrint
             }
             catch (Exception ex)
             {
-                frmError frm = new frmError();
-                frm.ErrorMessage = ex.Message + "\n\n" + ex.StackTrace;
+                ErrorForm frm = new ErrorForm();
+                frm.SetText(ex.Message + "\n\n" + ex.StackTrace);
                 frm.ShowDialog();
             }
         }
@@ -318,8 +318,8 @@ namespace TLClientPrint
             }
             catch (Exception ex)
             {
-                frmError frm = new frmError();
-                frm.ErrorMessage = ex.Message + "\n\n" + ex.StackTrace;
+                ErrorForm frm = new ErrorForm();
+                frm.SetText(ex.Message + "\n\n" + ex.StackTrace);
                 frm.ShowDialog();
             }
         }
