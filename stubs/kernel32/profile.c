@@ -162,25 +162,26 @@ int WritePrivateProfileStringW(const utf16 *app_name, const utf16 *key_name, con
     char *section = to_utf8(app_name), *key = to_utf8(key_name), *text = to_utf8(value), *path = to_utf8(file_name);
     long len = 0, val = -1, val_end = 0, sec_end = 0, cut, rest;
     char *buf = slurp(path, &len);
-    const char *newline = "", *insert_fmt;
     if (!buf)
         buf = calloc(1, 1);
-    if (!find(buf, len, section, key, &val, &val_end, &sec_end)) {
+    int new_section = !find(buf, len, section, key, &val, &val_end, &sec_end);
+    if (new_section)
         cut = rest = len;           /* a new section at the end of the file */
-        insert_fmt = "%s[%s]\n%s=%s\n";
-    } else if (val < 0) {
+    else if (val < 0)
         cut = rest = sec_end;       /* a new key at the end of the section */
-        insert_fmt = "%s%.0s%s=%s\n";
-    } else {
-        cut = val;                  /* the key's value replaced */
-        rest = val_end;
-        insert_fmt = "%s%.0s%.0s%s";
-    }
-    if (val < 0 && cut > 0 && buf[cut - 1] != '\n')
-        newline = "\n";
+    else
+        cut = val, rest = val_end;  /* the key's value replaced */
     FILE *f = fopen(path, "wb");
-    int ok = f && fwrite(buf, 1, cut, f) == (size_t)cut && fprintf(f, insert_fmt, newline, section, key, text) >= 0
-             && fwrite(buf + rest, 1, len - rest, f) == (size_t)(len - rest);
+    int ok = f && fwrite(buf, 1, cut, f) == (size_t)cut;
+    if (ok && val < 0) {
+        if (cut > 0 && buf[cut - 1] != '\n')
+            fputc('\n', f);
+        if (new_section)
+            fprintf(f, "[%s]\n", section);
+        fprintf(f, "%s=", key);
+    }
+    ok = ok && fputs(text, f) >= 0 && (val < 0 ? fputc('\n', f) != EOF : 1)
+         && fwrite(buf + rest, 1, len - rest, f) == (size_t)(len - rest);
     if (f && fclose(f) != 0)
         ok = 0;
     free(section), free(key), free(text), free(path), free(buf);
