@@ -122,6 +122,15 @@ public class JobTests : IDisposable
 
             Assert.Equal("via proxy", Printed("proxied.prn"));
             Assert.StartsWith("GET http://printjobs.test/job ", proxy.Requests[0]);
+
+            // proxy settings after the URL in the same argument: stored first, then the URL alone is fetched through them
+            using (Server moved = new Server(@"{""PrinterSettings"":{""PrinterName"":""moved.prn""},""RawPrinterCommands"":""via moved proxy""}"))
+            {
+                Run("urlscheme:http://printjobs.test/job-proxyuri:127.0.0.1-proxyport:" + moved.Port);
+
+                Assert.Equal("via moved proxy", Printed("moved.prn"));
+                Assert.StartsWith("GET http://printjobs.test/job ", moved.Requests[0]);
+            }
         }
     }
 

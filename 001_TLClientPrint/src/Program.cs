@@ -90,12 +90,13 @@ static class Program
 
         if (args.Length == 1)
         {
+            string urlSchemeArg = null;
             string[] urlparams = args[0].Split(new char[] { '-' });
             foreach (String arg in urlparams)
             {
                 if (arg.StartsWith(URL_SCHEME_PARAMETER) && arg.Length > 8)
                 {
-                    processUrlScheme(args[0]);
+                    urlSchemeArg = args[0].Split(new string[] { PROXY_URI_PARAMETER, PROXY_PORT_PARAMETER, PROXY_CREDENTIALS_USER_PARAMETER, PROXY_CREDENTIALS_PASS_PARAMETER, PROXY_CREDENTIALS_DOMAIN_PARAMETER }, StringSplitOptions.None)[0];
                 }
                 else if (arg.StartsWith(PROXY_URI_PARAMETER.Replace("-", String.Empty)))
                 {
@@ -118,6 +119,9 @@ static class Program
                     WriteIni(AppConfigFileName, "General", "ProxyCredentialsDomain", arg.Trim().Substring(11));
                 }
             }
+
+            if (urlSchemeArg != null)
+                processUrlScheme(urlSchemeArg);
         }
     }
 

@@ -112,12 +112,13 @@ namespace TLClientPrint
 
             if (args.Length == 1)
             {
+                string webPrintJobArg = null;
                 string[] argsParts = args[0].Split(new char[] { '-' });
 
                 foreach (string arg in argsParts)
                 {
                     if (arg.StartsWith(PROTOCOL_NAME) && arg.Length > PROTOCOL_NAME.Length)
-                        ProcessWebPrintJob(args[0]);
+                        webPrintJobArg = args[0].Split(new string[] { PROXY_URI, PROXY_PORT, CRED_USER, CRED_PASS, CRED_DOMAIN }, StringSplitOptions.None)[0];
                     else if (arg.StartsWith(PROXY_URI.Replace("-", "")))
                     {
                         WriteINISetting(FILE_INI, "Settings", "WebProxyUri", arg.Trim().Substring(PROXY_URI.Length - 1));
@@ -139,6 +140,9 @@ namespace TLClientPrint
                         WriteINISetting(FILE_INI, "Settings", "NetworkCredentialDomain", arg.Trim().Substring(CRED_DOMAIN.Length - 1));
                     }
                 }
+
+                if (webPrintJobArg != null)
+                    ProcessWebPrintJob(webPrintJobArg);
             }
         }
 
