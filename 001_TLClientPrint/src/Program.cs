@@ -264,6 +264,8 @@ static class Program
                                     //Copies is a client-side option only
                                     if (l.DataSource != null)
                                         wpj.Replicates = wpj.Copies;
+                                    else
+                                        wpj.Replicates = printJob.Replicates;
 
                                     wpj.PrintAsGraphic(l);                                    
                                 }                                  
@@ -288,6 +290,8 @@ static class Program
                                     //Copies is a client-side option only
                                     if (l.DataSource != null)
                                         wpj.Replicates = wpj.Copies;
+                                    else
+                                        wpj.Replicates = printJob.Replicates;
 
                                     wpj.Print(l);                                    
                                 }

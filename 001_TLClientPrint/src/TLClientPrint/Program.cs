@@ -281,6 +281,8 @@ namespace TLClientPrint
                                         //overwrite PrintJob's Replicates with the Copies when the ThermalLabel has datasource because anyway, it will print the records in the datasource  
                                         if (tl.DataSource != null)
                                             wPrintJob.Replicates = wPrintJob.Copies;
+                                        else
+                                            wPrintJob.Replicates = wpj.Replicates;
 
                                         wPrintJob.PrintAsGraphic(tl);
                                     }
@@ -303,6 +305,8 @@ namespace TLClientPrint
                                         //overwrite PrintJob's Replicates with the Copies when the ThermalLabel has datasource because anyway, it will print the records in the datasource  
                                         if (tl.DataSource != null)
                                             wPrintJob.Replicates = wPrintJob.Copies;
+                                        else
+                                            wPrintJob.Replicates = wpj.Replicates;
 
                                         wPrintJob.Print(tl);
                                     }
