@@ -179,7 +179,8 @@ static class Program
 
             Response = Request.GetResponse();
 
-            printJobInfoString = Encoding.UTF8.GetString(ReadFully(((HttpWebResponse)Response).GetResponseStream(), 0));
+            using (Response)
+                printJobInfoString = Encoding.UTF8.GetString(ReadFully(((HttpWebResponse)Response).GetResponseStream(), 0));
             if (String.IsNullOrEmpty(printJobInfoString))
                 throw new Exception("Invalid content: " + sUrl + " - Make sure you are using the right API for TLClientPrint");
             

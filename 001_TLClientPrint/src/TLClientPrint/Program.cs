@@ -189,9 +189,9 @@ namespace TLClientPrint
                     webReq.Proxy = proxy;
                 }
 
-                WebResponse response = webReq.GetResponse();
-
-                string webPrintJobString = Encoding.UTF8.GetString(ReadFully(response.GetResponseStream(), 0));
+                string webPrintJobString;
+                using (WebResponse response = webReq.GetResponse())
+                    webPrintJobString = Encoding.UTF8.GetString(ReadFully(response.GetResponseStream(), 0));
 
                 if (String.IsNullOrEmpty(webPrintJobString))
                     throw new Exception("Could not get print job from " + url + "\n\nWebPrintJob is null or empty.");
