@@ -159,8 +159,14 @@ public class JobTests : IDisposable
         using (Server server = new Server(""))
         {
             Process program = Start("urlscheme:http://127.0.0.1:" + server.Port + "/job");
-            Type("AboutForm", "key ctrl+c");
-            string shown = Shell("timeout 10 xclip -o -selection clipboard");
+            string shown = "";
+            for (int tries = 0; tries < 20 && shown == "" && !program.HasExited; tries++)
+            {
+                // the copy may not have reached the clipboard yet when it is read: copy and read again
+                Type("AboutForm", "key ctrl+c");
+                Thread.Sleep(250);
+                shown = Shell("timeout 10 xclip -o -selection clipboard");
+            }
             Type("AboutForm", "key Escape");
             Ends(program);
 
