@@ -146,8 +146,7 @@ static class Program
             if (String.IsNullOrEmpty(sUrl))
                 return;
 
-            System.Net.Security.RemoteCertificateValidationCallback valCallBack = (System.Net.Security.RemoteCertificateValidationCallback)((sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);            
-            ServicePointManager.ServerCertificateValidationCallback = valCallBack;
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
 
             Request = WebRequest.Create(sUrl);     
 
@@ -174,13 +173,13 @@ static class Program
                         Proxy.Credentials = new NetworkCredential(ReadIni(AppConfigFileName, "General", "ProxyCredentialsUser"), ReadIni(AppConfigFileName, "General", "ProxyCredentialsPass"));                        
                 }
                     
-                ((HttpWebRequest)Request).Proxy = Proxy;
+                Request.Proxy = Proxy;
             }
 
             Response = Request.GetResponse();
 
             using (Response)
-                printJobInfoString = Encoding.UTF8.GetString(ReadFully(((HttpWebResponse)Response).GetResponseStream(), 0));
+                printJobInfoString = Encoding.UTF8.GetString(ReadFully(Response.GetResponseStream(), 0));
             if (String.IsNullOrEmpty(printJobInfoString))
                 throw new Exception("Invalid content: " + sUrl + " - Make sure you are using the right API for TLClientPrint");
             
@@ -386,8 +385,7 @@ static class Program
         createDefaultAppConfigFile();
         StringBuilder value = new StringBuilder(255);
         GetPrivateProfileString(section, key, String.Empty, value, 255, path);
-        string valueStr = value.ToString();
-        return valueStr;
+        return value.ToString();
     }
 
 
