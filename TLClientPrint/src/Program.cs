@@ -80,12 +80,11 @@ static class Program
     static void Main(string[] args)
     {
         //Store LicenseInfo in the config file so it always matches the running version
-        string tempAppConfigFileName = LicenseInfo;
         if (String.IsNullOrEmpty(ReadIni(AppConfigFileName, "General", "LicenseInfo")))
-            WriteIni(AppConfigFileName, "General", "LicenseInfo", tempAppConfigFileName);
+            WriteIni(AppConfigFileName, "General", "LicenseInfo", LicenseInfo);
         else
-            if (tempAppConfigFileName != ReadIni(AppConfigFileName, "General", "LicenseInfo"))
-                WriteIni(AppConfigFileName, "General", "LicenseInfo", tempAppConfigFileName);
+            if (LicenseInfo != ReadIni(AppConfigFileName, "General", "LicenseInfo"))
+                WriteIni(AppConfigFileName, "General", "LicenseInfo", LicenseInfo);
                 
 
         if (args.Length == 1)
