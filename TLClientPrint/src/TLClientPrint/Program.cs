@@ -162,7 +162,7 @@ namespace TLClientPrint
 
                 WebRequest webReq = WebRequest.Create(url);
                 ((HttpWebRequest)webReq).AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                ((HttpWebRequest)webReq).UserAgent = "TLClientPrint (" + FULL_VERSION + ") - Part of ThermalLabel SDK " + MAJOR_VERSION + " for .NET"; ;
+                ((HttpWebRequest)webReq).UserAgent = "TLClientPrint (" + FULL_VERSION + ") - Part of ThermalLabel SDK " + MAJOR_VERSION + " for .NET";
                 ((HttpWebRequest)webReq).KeepAlive = true;
 
                 if (!string.IsNullOrEmpty(ReadINISetting(FILE_INI, "Settings", "WebProxyUri")))
